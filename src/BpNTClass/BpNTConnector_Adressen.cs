@@ -594,7 +594,7 @@ namespace BpNTClass
                 {
                     // The temporary instance is always released. The lasting session is created
                     // afterwards by BpApp with the new login data.
-                    Marshal.ReleaseComObject(App);
+                    if (Marshal.IsComObject(App)) Marshal.ReleaseComObject(App);
                 }
 
                 _ErpCompany = null;

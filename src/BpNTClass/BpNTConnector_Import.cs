@@ -66,14 +66,14 @@ namespace BpNTClass
                             // The IDs are replaced by their AdrNr values, in the same order as
                             // given.
                             metaFieldListe = dataSet.Fields["AdrNr"].Text;
-                            Marshal.ReleaseComObject(dataSet);
+                            if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                             // The table name is the text before the first "|". Its ID prefix
                             // before the first dot is passed to BpXmlReader.
                             dataSet = BpApp(false).DataSetInfos[commandName.Remove(commandName.IndexOf("|"))].CreateDataSet();
                             retmDL = dataSet.IDString();
                             retmDL = retmDL.Remove(retmDL.IndexOf("."));
-                            Marshal.ReleaseComObject(dataSet);
+                            if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                         }
                         else
@@ -88,7 +88,7 @@ namespace BpNTClass
                                     "CreateDataSetFromId", ex);
                             }
                             metaFieldListe = metaFieldListe + "," + dataSet.Fields["AdrNr"].Text;
-                            Marshal.ReleaseComObject(dataSet);
+                            if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                         }
                     }
@@ -178,7 +178,7 @@ namespace BpNTClass
                         DebugOutput.writeln.Error("Fehler bei CreateReceipt CreateDataSetFromId", ex);
                     }
                     tmpInt = tmpDS.Fields["AdrNr"].Text;
-                    Marshal.ReleaseComObject(tmpDS);
+                    if (Marshal.IsComObject(tmpDS)) Marshal.ReleaseComObject(tmpDS);
                     tmpDS = null;
                     BpApp(false).FunctionCall("[FktNeu]|Vorgang|[Vog.AdrNr=" + tmpInt + "]");
                 }

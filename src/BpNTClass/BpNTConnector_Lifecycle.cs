@@ -84,7 +84,7 @@ namespace BpNTClass
             DebugOutput.writeln.Logger("dispose");
             if (_bpntTable != null)
             {
-                Marshal.ReleaseComObject(_bpntTable);
+                if (Marshal.IsComObject(_bpntTable)) Marshal.ReleaseComObject(_bpntTable);
                 _bpntTable = null;
             }
             if (_App != null)
@@ -94,7 +94,7 @@ namespace BpNTClass
                     _App.LogOff();
                 }
                 catch { };
-                Marshal.ReleaseComObject(_App);
+                if (Marshal.IsComObject(_App)) Marshal.ReleaseComObject(_App);
                 _App = null;
                 ComInit = false;
                 MandSelected = false;
@@ -184,7 +184,7 @@ namespace BpNTClass
                         _App.LogOff();
                     }
                     catch { };
-                    Marshal.ReleaseComObject(_App);
+                    if (Marshal.IsComObject(_App)) Marshal.ReleaseComObject(_App);
                 }
                 _App = null;
             }
@@ -267,7 +267,7 @@ namespace BpNTClass
                     return _bpntTable;
             if (_bpntTable != null)
             {
-                Marshal.ReleaseComObject(_bpntTable);
+                if (Marshal.IsComObject(_bpntTable)) Marshal.ReleaseComObject(_bpntTable);
                 _bpntTable = null;
             }
             _bpntTable = BpApp(false).DataSetInfos[Name].CreateDataSetEx();
@@ -460,7 +460,7 @@ namespace BpNTClass
                                 if (tmpSATW.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modfiyStr))
                                 {
                                     MyTbl.Cancel();
-                                    Marshal.ReleaseComObject(MyTbl);
+                                    if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                     MyTbl = null;
                                     MyTbl = BpApp(false).CreateDataSetFromId(modfiyStr);
                                     MyTbl.Edit();
@@ -469,7 +469,7 @@ namespace BpNTClass
                             }
                             finally
                             {
-                                Marshal.ReleaseComObject(tmpSATW);
+                                if (Marshal.IsComObject(tmpSATW)) Marshal.ReleaseComObject(tmpSATW);
                                 tmpSATW = null;
                             }
                         }
@@ -489,7 +489,7 @@ namespace BpNTClass
                                 if (tmpSATW.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modfiyStr))
                                 {
                                     MyTbl.Cancel();
-                                    Marshal.ReleaseComObject(MyTbl);
+                                    if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                     MyTbl = null;
                                     MyTbl = BpApp(false).CreateDataSetFromId(modfiyStr);
                                     MyTbl.Edit();
@@ -498,7 +498,7 @@ namespace BpNTClass
                             }
                             finally
                             {
-                                Marshal.ReleaseComObject(tmpSATW);
+                                if (Marshal.IsComObject(tmpSATW)) Marshal.ReleaseComObject(tmpSATW);
                                 tmpSATW = null;
                             }
                         }
@@ -519,7 +519,7 @@ namespace BpNTClass
                         }
                         else
                         {
-                            Marshal.ReleaseComObject(MyTbl);
+                            if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                             MyTbl = null;
                             MyTbl = BpApp(false).CreateDataSetFromId(cEmptySubCustomer);
                             MyTbl.Append();
@@ -554,7 +554,7 @@ namespace BpNTClass
                         }
                         else
                         {
-                            Marshal.ReleaseComObject(MyTbl);
+                            if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                             MyTbl = null;
                             MyTbl = BpApp(false).CreateDataSetFromId(cEmptyCustomer);
                             MyTbl.Append();
@@ -657,7 +657,7 @@ namespace BpNTClass
                 if (NewSubDataset)
                     subCustomerNumber = MyTbl.IDString();
 
-                Marshal.ReleaseComObject(MyTbl);
+                if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                 MyTbl = null;
                 return bBack;
             }
@@ -666,7 +666,7 @@ namespace BpNTClass
                 if (MyTbl != null)
                 {
                     MyTbl.Cancel();
-                    Marshal.ReleaseComObject(MyTbl);
+                    if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                     MyTbl = null;
                 }
                 DebugOutput.writeln.Logger("Beim übertragen von Daten ist ein Fehler aufgetreten.\r\n" + e.Message);

@@ -222,27 +222,27 @@ namespace BpNTClassInternal
                     }
                     switch (_FieldInfo.ToArray()[data.ToOriginFieldPos(i)].InfoType)
                     {
-                        case FieldInfo.FieldType.String:
+                        case BpNTClassInternal.FieldInfo.FieldType.String:
                             sValue = reader.ReadString();
                             // This full-range period text is shown as "(alle)".
                             if (sValue == "Januar 1950 - Januar 2049")
                                 sValue = "(alle)";
                             data[i] = sValue;
                             break;
-                        case FieldInfo.FieldType.Integer:
+                        case BpNTClassInternal.FieldInfo.FieldType.Integer:
                             sValue = reader.ReadString();
                             // Empty numbers read as zero; other text that does not parse throws.
                             if (String.IsNullOrEmpty(sValue))
                                 sValue = "0";
                             data[i] = int.Parse(sValue);
                             break;
-                        case FieldInfo.FieldType.Float:
+                        case BpNTClassInternal.FieldInfo.FieldType.Float:
                             sValue = reader.ReadString();
                             if (String.IsNullOrEmpty(sValue))
                                 sValue = "0";
                             data[i] = float.Parse(sValue);
                             break;
-                        case FieldInfo.FieldType.DateTime:
+                        case BpNTClassInternal.FieldInfo.FieldType.DateTime:
                             sValue = reader.ReadString();
                             if ((String.IsNullOrEmpty(sValue) | (sValue == "0")))
                             {
@@ -254,7 +254,7 @@ namespace BpNTClassInternal
                             else
                                 data[i] = DateTime.Parse(sValue);
                             break;
-                        case FieldInfo.FieldType.Boolean:
+                        case BpNTClassInternal.FieldInfo.FieldType.Boolean:
                             sValue = reader.ReadString();
                             if (String.IsNullOrEmpty(sValue))
                                 sValue = "Nein";
