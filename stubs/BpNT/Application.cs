@@ -66,8 +66,7 @@ namespace BpNT
 
         public object GetSpecialObject(SpecialObjects kind)
         {
-            ErpMandant session = Session;
-            return new AutoSpecialHidden();
+            return Session == null ? null : new AutoSpecialHidden();
         }
 
         /// <summary>The record of an ID, or for an unknown ID the template of its level.</summary>
