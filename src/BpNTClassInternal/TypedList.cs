@@ -43,7 +43,6 @@ namespace BpNTClassInternal
             }
 
             public override string DisplayName { get { return _Field.Caption; } }
-            public override bool IsBrowsable { get { return _Field.Visible; } }
             public override Type ComponentType { get { return typeof(T); } }
             public override bool IsReadOnly { get { return true; } }
 
