@@ -67,6 +67,7 @@ namespace BpNTClass.Tests
                 Assert.Equal(new[] { newOwn, oldOwn }, found(f => connector.Open(f, new[] { own })));
                 Assert.Equal(new[] { newOwn, newOther }, found(f => connector.Open(f, from)));
                 Assert.Equal(new[] { newOwn }, found(f => connector.Open(f, from, new[] { own })));
+                Assert.Empty(Host.Export(connector, f => connector.Open(f, new[] { "Typ" + Host.Unique() })));
             }
         }
 
@@ -85,6 +86,7 @@ namespace BpNTClass.Tests
                 bool opened = true;
                 Assert.Equal(new[] { "Das Feld 'Ans.Fehlt' gibt es in der Tabelle Adressen nicht." }, Host.Dialogs(() => opened = connector.Open(fields)));
                 Assert.False(opened);
+                Host.Dialogs(() => Assert.Null(connector.Next()));
             }
         }
 

@@ -64,9 +64,9 @@ namespace BpNTClass
             if (aFirstRow)
             {
                 DebugOutput.writeln.Prog("First Row in Fk \"Row\" " + mDL);
-                // The return value of PrepareImport is ignored here. A failed first query still
-                // returns whatever ValueList the reader built.
-                PrepareImport(mDL);
+                // A failed first query, or one whose answer holds no row, ends the read.
+                if (!PrepareImport(mDL) || XmlImport.DataProvider.Count == 0)
+                    return null;
                 aFirstRow = false;
             }
             else
