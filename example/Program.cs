@@ -26,6 +26,7 @@ namespace Example
         [STAThread]
         public static void Main()
         {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             _binding = new BpNTConnector();
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
