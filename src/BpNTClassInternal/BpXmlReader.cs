@@ -81,6 +81,8 @@ namespace BpNTClassInternal
             }
             catch
             {
+                // Malformed input ends the read as an error, not as a missing tag.
+                _Error = true;
             }
             return false;
         }
@@ -180,12 +182,13 @@ namespace BpNTClassInternal
             else
                 _DataProvider.Clear();
             
-            while (reader.ReadState != ReadState.EndOfFile)
+            while (reader.ReadState != ReadState.EndOfFile && reader.ReadState != ReadState.Error)
             {
                 // Das Feld <Data> lesen
                 if (!GoTo(reader,csData)) return;
 
                 DataObject data = new DataObject(_FieldInfo.ToArray(),bReadIDField);
+                readError = false;
 
                 FieldCount = data.FieldCount();
 
@@ -264,8 +267,7 @@ namespace BpNTClassInternal
                             break;
                     }
                 }
-                // readError is never reset, so once a row lacks a field no later row is added
-                // either.
+                // readError is reset for every row, so only the row that lacks a field is dropped.
                 if ((!readError) && (data != null))
                     DataProvider.Add(data);
             }
