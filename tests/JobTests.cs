@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BpNTClassInternal;
 using Cobra.ErpConnectBL.Interfaces;
 using Xunit;
@@ -96,7 +98,24 @@ namespace BpNTClass.Tests
                 Assert.Equal("10000", Host.Value(korn, "AdrNr"));
                 Assert.Equal(new DateTime(2024, 3, 1, 9, 30, 0), Host.Value(korn, "LtzAend"));
                 Assert.Equal(new object[] { "Korn", "Mehl" }, connector.GetCurrentSubRecords(korn).Select(c => Host.Value(c, "Ans.Asp.NNa")));
+
+                // A read stopped early starts over with Open; a connector dropped meanwhile leaves it in place.
+                List<IFieldMetaInformation> fields = connector.AdressMetaInfo.ToList();
+                connector.Open(fields);
+                connector.Next();
+                Assert.True(connector.Open(fields));
+                Assert.Equal("Adr.1.0", Host.Value(connector.Next(), "ID"));
+                DropConnector();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal("Adr.2.0", Host.Value(connector.Next(), "ID"));
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void DropConnector()
+        {
+            new BpNTConnector();
         }
 
         [Fact]

@@ -110,12 +110,18 @@ namespace BpNTClass.Tests
         }
 
         [Fact]
-        public void WrongPasswordShowsTheComErrorOnce()
+        public void WrongPasswordShowsTheComErrorOnceAndEndsAnOpenRead()
         {
-            using (BpNTConnector connector = Host.Login("falsch"))
+            using (BpNTConnector reading = Host.Login())
             {
-                Assert.Contains("Anmeldung abgelehnt", Host.Dialogs(() => connector.QueryCustomers()).Single());
-                Assert.Empty(Host.Dialogs(() => Assert.Equal(new[] { "" }, connector.AdressTypes)));
+                Assert.True(reading.Open(reading.AdressMetaInfo.ToList()));
+                Assert.NotNull(reading.Next());
+                using (BpNTConnector connector = Host.Login("falsch"))
+                {
+                    Assert.Contains("Anmeldung abgelehnt", Host.Dialogs(() => connector.QueryCustomers()).Single());
+                    Assert.Empty(Host.Dialogs(() => Assert.Equal(new[] { "" }, connector.AdressTypes)));
+                    Assert.Empty(Host.Dialogs(() => Assert.Null(reading.Next())));
+                }
             }
         }
 

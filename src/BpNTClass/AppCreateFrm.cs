@@ -7,7 +7,7 @@ namespace BpNTClass
     /// <summary>
     /// Creates the ERP's application object while WaitFrm is shown. Given a user it also runs
     /// Init, and given a mandant then SelectMand. Init and Select tell which of these succeeded,
-    /// ComError holds the message of a failure.
+    /// ComError holds the message of a failure; a failed creation returns null.
     /// </summary>
     internal class AppCreateFrm
     {
@@ -22,9 +22,10 @@ namespace BpNTClass
             System.Windows.Forms.Application.DoEvents();
             try
             {
-                IAutoApplication10 App = new BpNT.Application();
+                IAutoApplication10 App = null;
                 try
                 {
+                    App = new BpNT.Application();
                     if (!string.IsNullOrEmpty(User))
                     {
                         // Same application name and key as BpApp uses.

@@ -83,6 +83,7 @@ namespace BpNTClass
                     catch (Exception ex)
                     {
                         DebugOutput.writeln.Error("Funktion Row hat beim holen der Daten für '" + mDL + "' einen Fehler geworfen.\r\nRow(string mDL(" + mDL + "),ref bool aFirstRow(" + aFirstRow.ToString() + "))", ex);
+                        return null;
                     }
                     // A null or empty answer marks the end of the data. The throw sends both cases
                     // into the catch, which returns null to the caller.
@@ -348,9 +349,10 @@ namespace BpNTClass
 
             try
             {
-                // Open always restarts through PrepareImport ("First"). FirstRow is not reset
-                // here, so the first Next after a completed read goes through PrepareImport again
-                // and does not send "Next".
+                // Open always restarts through PrepareImport ("First"). FirstRow is reset here,
+                // so the first Next after Open, even one that follows a read stopped early, goes
+                // through PrepareImport again and does not send "Next".
+                FirstRow = true;
                 result = PrepareImport(cAdrmDL);
             }
             catch (Exception e)
@@ -733,6 +735,7 @@ namespace BpNTClass
             catch (Exception ex)
             {
                 DebugOutput.writeln.Error("Fehler bei ShowConfigExForm FunctionCall", ex);
+                return false;
             }
             return true;
         }

@@ -29,6 +29,7 @@ namespace BpNTClass
             string metaFieldListe = "";
             string retmDL = "";
             AutoDataSet dataSet = null;
+            string originalCommandName = commandName;
             // Apostrophes are removed from the whole command before any parsing.
             commandName = commandName.Replace("'", "");
             try
@@ -62,6 +63,7 @@ namespace BpNTClass
                             {
                                 DebugOutput.writeln.Error("Die Funktion CreateInternalDataSource hat einen Fehler verursacht.\r\nPosition: "+
                                     "CreateDataSetFromId + AdrNr == \"\"", ex);
+                                throw new Exception(ex.Message, ex);
                             }
                             // The IDs are replaced by their AdrNr values, in the same order as
                             // given.
@@ -86,6 +88,7 @@ namespace BpNTClass
                             {
                                 DebugOutput.writeln.Error("Die Funktion CreateInternalDataSource hat einen Fehler verursacht.\r\nPosition: " +
                                     "CreateDataSetFromId", ex);
+                                throw new Exception(ex.Message, ex);
                             }
                             metaFieldListe = metaFieldListe + "," + dataSet.Fields["AdrNr"].Text;
                             if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
@@ -119,9 +122,9 @@ namespace BpNTClass
                 {
                     _retry = true;
                     BpApp(true);
-                    // The retried call receives the already rewritten commandName, so the ID to
-                    // number step does not run twice.
-                    return CreateInternalDataSource(commandName);
+                    // The retried call receives the command as it was given, so the new session
+                    // looks up the IDs again.
+                    return CreateInternalDataSource(originalCommandName);
                 }
             }
             if (_retry)

@@ -40,7 +40,8 @@ namespace BpNTClass
         /// </summary>
         ~BpNTConnector()
         {
-            Dispose();
+            // The COM session and data set are static and shared by every connector, so only
+            // Dispose releases them, not the finalizer of one connector while others still work.
         }
         #endregion
 
@@ -144,13 +145,17 @@ namespace BpNTClass
             {
                 RegistryKey LocalServerKey =
                     Registry.ClassesRoot.OpenSubKey("CLSID\\{C74FB8F3-A6EF-11D2-B95E-004005232B30}\\LocalServer32");
-                FileVersionInfo BpntVersionInfo = FileVersionInfo.GetVersionInfo(LocalServerKey.GetValue("") as string);
-                BuildNo = BpntVersionInfo.ProductBuildPart;
+                if (LocalServerKey != null)
+                {
+                    FileVersionInfo BpntVersionInfo = FileVersionInfo.GetVersionInfo(LocalServerKey.GetValue("") as string);
+                    BuildNo = BpntVersionInfo.ProductBuildPart;
+                    LocalServerKey.Close();
+                }
             }
 
             if ((BuildNo < 4115) & (ErrorHasHappened == false))
             {
-                DebugOutput.writeln.Logger("Die Installierte büro+ Version ist veraltet.\r\nDie Funktionsfähigkeit der Schnittstelle ist nicht gewährleistet.\r\n\r\nVorhanden:\t" + aVersion + "\r\nErwartet:\t\t" + 4115);
+                DebugOutput.writeln.Logger("Die Installierte büro+ Version ist veraltet.\r\nDie Funktionsfähigkeit der Schnittstelle ist nicht gewährleistet.\r\n\r\nVorhanden:\t" + BuildNo.ToString() + "\r\nErwartet:\t\t" + 4115);
                 BpMessageBox.ShowPanic("Die Installierte büro+ Version ist veraltet.\r\nDie Funktionsfähigkeit der Schnittstelle ist nicht gewährleistet." +
                     "\r\n\r\nVorhanden:\t" + BuildNo.ToString() +
                     "\r\nErwartet:\t\t" + 4115 + "\r\n" +
@@ -202,7 +207,7 @@ namespace BpNTClass
                     exception = AppCF.ComError;
                     AppCF = null;
 
-                    if (!string.IsNullOrEmpty(_cobraUser))
+                    if (_App != null && !string.IsNullOrEmpty(_cobraUser))
                     {
                         _App.ExternalUserName = _cobraUser;
                     }
@@ -445,7 +450,7 @@ namespace BpNTClass
                                 SuchID = mainCustomerNumber.Remove(mainCustomerNumber.LastIndexOfAny(".".ToCharArray())) + ".0";
                             MyTbl = BpApp(false).CreateDataSetFromId(SuchID);
                             EditDataset(MyTbl, values, ref cobraTimer);
-                            MyTbl.Edit();
+                            MyTbl.Append();
                             // The ERP modification stamp is set to the CRM time, so that the next
                             // comparison in EditDataset sees both sides as equal.
                             MyTbl.SetupLtzAendDat(cobraTimer);
@@ -513,7 +518,10 @@ namespace BpNTClass
                         if (MyTbl.IDString() == subCustomerNumber)
                         {
                             if (!EditDataset(MyTbl, values, ref cobraTimer))
+                            {
+                                if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                 return false;
+                            }
                             MyTbl.Edit();
                             MyTbl.SetupLtzAendDat(cobraTimer);
                         }
@@ -548,7 +556,10 @@ namespace BpNTClass
                         if (MyTbl.IDString() == mainCustomerNumber)
                         {
                             if (!EditDataset(MyTbl, values, ref cobraTimer))
+                            {
+                                if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                 return false;
+                            }
                             MyTbl.Edit();
                             MyTbl.SetupLtzAendDat(cobraTimer);
                         }
@@ -565,7 +576,7 @@ namespace BpNTClass
                     }
                 }
 
-                // In tmEditBefore mode the user confirms first. "No" leaves the data set unposted
+                // In tmEditBefore mode the user confirms first. "No" cancels the data set unposted
                 // and returns false.
                 if (mode == TransferMode.tmEditBefore)
                 {
@@ -575,7 +586,11 @@ namespace BpNTClass
                     else
                         myResult = System.Windows.Forms.MessageBox.Show("Wollen Sie die Adresse in büro+ ändern?", "Datensatz ändern", MessageBoxButtons.YesNo);
                     if (myResult == DialogResult.No)
+                    {
+                        MyTbl.Cancel();
+                        if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                         return false;
+                    }
                 }
                 IAutoField2 FieldObj1 = null;
                 IAutoField2 FieldObj2 = null;
@@ -712,8 +727,8 @@ namespace BpNTClass
                                 FieldObj.AsDateTime = d;
                             break;
                         case FieldType.ebfDouble:
-                            float f;
-                            float.TryParse("" + Values[i].Value, out f);
+                            double f;
+                            double.TryParse("" + Values[i].Value, out f);
                             if (FieldObj.AsFloat != f)
                                 FieldObj.AsFloat = f;
                             break;
