@@ -130,7 +130,6 @@ namespace BpNTClass
         {
 
             int BuildNo = 0;
-            bool ErrorHasHappened = false;
 
             // Versionsinformationen aus dem Bpnt Programmverzeichnis erstellen
             if (!string.IsNullOrEmpty(aVersion))
@@ -153,14 +152,13 @@ namespace BpNTClass
                 }
             }
 
-            if ((BuildNo < 4115) & (ErrorHasHappened == false))
+            if (BuildNo < 4115)
             {
-                DebugOutput.writeln.Logger("Die Installierte büro+ Version ist veraltet.\r\nDie Funktionsfähigkeit der Schnittstelle ist nicht gewährleistet.\r\n\r\nVorhanden:\t" + BuildNo.ToString() + "\r\nErwartet:\t\t" + 4115);
-                BpMessageBox.ShowPanic("Die Installierte büro+ Version ist veraltet.\r\nDie Funktionsfähigkeit der Schnittstelle ist nicht gewährleistet." +
-                    "\r\n\r\nVorhanden:\t" + BuildNo.ToString() +
+                DebugOutput.writeln.Logger(rsVersionError + "Vorhanden:\t" + BuildNo.ToString() + "\r\nErwartet:\t\t" + 4115);
+                BpMessageBox.ShowPanic(rsVersionError +
+                    "Vorhanden:\t" + BuildNo.ToString() +
                     "\r\nErwartet:\t\t" + 4115 + "\r\n" +
                     "\r\n" + "Bitte installieren Sie ein aktuelles büro+ Update.");
-                ErrorHasHappened = true;
             }
         }
 
@@ -205,7 +203,6 @@ namespace BpNTClass
                     ComInit = AppCF.Init;
                     MandSelected = AppCF.Select;
                     exception = AppCF.ComError;
-                    AppCF = null;
 
                     if (_App != null && !string.IsNullOrEmpty(_cobraUser))
                     {
@@ -248,12 +245,12 @@ namespace BpNTClass
                 }
                 if (!string.IsNullOrEmpty(exception))
                 {
-                    DebugOutput.writeln.Logger("Die COM Instanz von büro+ konnte nicht korrekt erstellt werden.\r\nAlle weiteren Operationen werden Fehlerhaft sein.\r\nBitte kontrollieren Sie Ihre Einstellungen der Verbindung und starten die Anwendung neu.\r\n\r\nFehlermeldung:\r\n" + exception);
+                    DebugOutput.writeln.Logger(rsComError + "\r\nFehlermeldung:\r\n" + exception);
                     // ErrorShown limits the dialog to one per failure run. A later successful Init
                     // or SelectMand re-arms it.
                     if (ErrorShown == false)
                     {
-                        BpMessageBox.Show("Die COM Instanz von büro+ konnte nicht korrekt erstellt werden.\r\nAlle weiteren Operationen werden Fehlerhaft sein.\r\nBitte kontrollieren Sie Ihre Einstellungen der Verbindung und starten die Anwendung neu.\r\n\r\nFehlermeldung:\r\n" + exception);
+                        BpMessageBox.Show(rsComError + "\r\nFehlermeldung:\r\n" + exception);
                         ErrorShown = true;
                     }
                 }
@@ -354,38 +351,38 @@ namespace BpNTClass
         private ErpCommandItem CreateErpCommand(ErpCommand erpCommand, string caption, Image image,
             string InfoText, string ToolTiptext, int Position)
         {
-            ErpCommandItem IeCi;
+            ErpCommandItem item;
             if (image == null)
-                IeCi = new ErpCommandItem(erpCommand, caption);
+                item = new ErpCommandItem(erpCommand, caption);
             else
-                IeCi = new ErpCommandItem(erpCommand, caption, image);
-            IeCi.InfoText = InfoText;
-            IeCi.ToolTipText = ToolTiptext;
-            IeCi.ToolbarItem.ButtonStyle = ButtonStyle.Button;
-            IeCi.ToolbarItem.Position = Position;
-            IeCi.MenuInfo.PostionX = MenuInfo.MenuXPosition.ebGlobalToolbar;
-            IeCi.MenuInfo.PostionY = Position;
-            IeCi.Caption = caption;
-            return IeCi;
+                item = new ErpCommandItem(erpCommand, caption, image);
+            item.InfoText = InfoText;
+            item.ToolTipText = ToolTiptext;
+            item.ToolbarItem.ButtonStyle = ButtonStyle.Button;
+            item.ToolbarItem.Position = Position;
+            item.MenuInfo.PostionX = MenuInfo.MenuXPosition.ebGlobalToolbar;
+            item.MenuInfo.PostionY = Position;
+            item.Caption = caption;
+            return item;
         }
 
         private ErpCommandItem CreateErpSeparator(ErpCommand erpCommand, string caption, Image image,
             string InfoText, string ToolTiptext, int Position)
         {
             DebugOutput.writeln.Logger("CreateErpSeparator");
-            ErpCommandItem IeCi;
+            ErpCommandItem item;
             if (image == null)
-                IeCi = new ErpCommandItem(erpCommand, caption);
+                item = new ErpCommandItem(erpCommand, caption);
             else
-                IeCi = new ErpCommandItem(erpCommand, caption, image);
-            IeCi.InfoText = InfoText;
-            IeCi.ToolTipText = ToolTiptext;
-            IeCi.ToolbarItem.ButtonStyle = ButtonStyle.Button;
-            IeCi.ToolbarItem.Position = Position;
-            IeCi.MenuInfo.PostionX = MenuInfo.MenuXPosition.ebGlobalToolbar;
-            IeCi.MenuInfo.PostionY = Position;
-            IeCi.Caption = caption;
-            return IeCi;
+                item = new ErpCommandItem(erpCommand, caption, image);
+            item.InfoText = InfoText;
+            item.ToolTipText = ToolTiptext;
+            item.ToolbarItem.ButtonStyle = ButtonStyle.Button;
+            item.ToolbarItem.Position = Position;
+            item.MenuInfo.PostionX = MenuInfo.MenuXPosition.ebGlobalToolbar;
+            item.MenuInfo.PostionY = Position;
+            item.Caption = caption;
+            return item;
         }
 
         public string ToolbarName
@@ -423,8 +420,8 @@ namespace BpNTClass
             bool NewMainDataset = false;
             bool NewSubDataset = false;
             IFieldValue[] values;
-            string s = "";
-            DateTime cobraTimer = DateTime.MinValue;
+            string adrNr = "";
+            DateTime cobraTimeStamp = DateTime.MinValue;
             MyTbl = null;
             try
             {
@@ -449,33 +446,33 @@ namespace BpNTClass
                             else
                                 SuchID = mainCustomerNumber.Remove(mainCustomerNumber.LastIndexOfAny(".".ToCharArray())) + ".0";
                             MyTbl = BpApp(false).CreateDataSetFromId(SuchID);
-                            EditDataset(MyTbl, values, ref cobraTimer);
+                            EditDataset(MyTbl, values, ref cobraTimeStamp);
                             MyTbl.Append();
                             // The ERP modification stamp is set to the CRM time, so that the next
                             // comparison in EditDataset sees both sides as equal.
-                            MyTbl.SetupLtzAendDat(cobraTimer);
-                            WriteFields(MyTbl, values, ref s);
-                            string modfiyStr = "";
-                            AutoSpecialHidden tmpSATW = (AutoSpecialHidden)BpApp(false).GetSpecialObject(SpecialObjects.ADD_modify);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
+                            WriteFields(MyTbl, values, ref adrNr);
+                            string modifyId = "";
+                            AutoSpecialHidden addModify = (AutoSpecialHidden)BpApp(false).GetSpecialObject(SpecialObjects.ADD_modify);
                             try
                             {
                                 // If the ERP reports an existing record matching the modify
                                 // fields, the append is dropped and that record is edited instead.
-                                // modfiyStr then holds its ID.
-                                if (tmpSATW.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modfiyStr))
+                                // modifyId then holds its ID.
+                                if (addModify.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modifyId))
                                 {
                                     MyTbl.Cancel();
                                     if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                     MyTbl = null;
-                                    MyTbl = BpApp(false).CreateDataSetFromId(modfiyStr);
+                                    MyTbl = BpApp(false).CreateDataSetFromId(modifyId);
                                     MyTbl.Edit();
-                                    MyTbl.SetupLtzAendDat(cobraTimer);
+                                    MyTbl.SetupLtzAendDat(cobraTimeStamp);
                                 }
                             }
                             finally
                             {
-                                if (Marshal.IsComObject(tmpSATW)) Marshal.ReleaseComObject(tmpSATW);
-                                tmpSATW = null;
+                                if (Marshal.IsComObject(addModify)) Marshal.ReleaseComObject(addModify);
+                                addModify = null;
                             }
                         }
                         else
@@ -483,28 +480,28 @@ namespace BpNTClass
                             SuchID = cEmptySubCustomer;
                             MyTbl = BpApp(false).CreateDataSetFromId(SuchID);
                             MyTbl.Append();
-                            EditDataset(MyTbl, values, ref cobraTimer);
-                            MyTbl.SetupLtzAendDat(cobraTimer);
+                            EditDataset(MyTbl, values, ref cobraTimeStamp);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
                             NewMainDataset = true;
-                            WriteFields(MyTbl, values, ref s);
-                            string modfiyStr = "";
-                            AutoSpecialHidden tmpSATW = (AutoSpecialHidden)BpApp(false).GetSpecialObject(SpecialObjects.ADD_modify);
+                            WriteFields(MyTbl, values, ref adrNr);
+                            string modifyId = "";
+                            AutoSpecialHidden addModify = (AutoSpecialHidden)BpApp(false).GetSpecialObject(SpecialObjects.ADD_modify);
                             try
                             {
-                                if (tmpSATW.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modfiyStr))
+                                if (addModify.FindWithModifyFields(MyTbl as AutoDataSet, 3, ref modifyId))
                                 {
                                     MyTbl.Cancel();
                                     if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                     MyTbl = null;
-                                    MyTbl = BpApp(false).CreateDataSetFromId(modfiyStr);
+                                    MyTbl = BpApp(false).CreateDataSetFromId(modifyId);
                                     MyTbl.Edit();
-                                    MyTbl.SetupLtzAendDat(cobraTimer);
+                                    MyTbl.SetupLtzAendDat(cobraTimeStamp);
                                 }
                             }
                             finally
                             {
-                                if (Marshal.IsComObject(tmpSATW)) Marshal.ReleaseComObject(tmpSATW);
-                                tmpSATW = null;
+                                if (Marshal.IsComObject(addModify)) Marshal.ReleaseComObject(addModify);
+                                addModify = null;
                             }
                         }
                         NewSubDataset = true;
@@ -517,13 +514,13 @@ namespace BpNTClass
                         // record.
                         if (MyTbl.IDString() == subCustomerNumber)
                         {
-                            if (!EditDataset(MyTbl, values, ref cobraTimer))
+                            if (!EditDataset(MyTbl, values, ref cobraTimeStamp))
                             {
                                 if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                 return false;
                             }
                             MyTbl.Edit();
-                            MyTbl.SetupLtzAendDat(cobraTimer);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
                         }
                         else
                         {
@@ -531,8 +528,8 @@ namespace BpNTClass
                             MyTbl = null;
                             MyTbl = BpApp(false).CreateDataSetFromId(cEmptySubCustomer);
                             MyTbl.Append();
-                            EditDataset(MyTbl, values, ref cobraTimer);
-                            MyTbl.SetupLtzAendDat(cobraTimer);
+                            EditDataset(MyTbl, values, ref cobraTimeStamp);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
                             if (string.IsNullOrEmpty(mainCustomerNumber))
                                 NewMainDataset = true;
                             NewSubDataset = true;
@@ -546,8 +543,8 @@ namespace BpNTClass
                         MyTbl = null;
                         MyTbl = BpApp(false).CreateDataSetFromId(cEmptyCustomer);
                         MyTbl.Append();
-                        EditDataset(MyTbl, values, ref cobraTimer);
-                        MyTbl.SetupLtzAendDat(cobraTimer);
+                        EditDataset(MyTbl, values, ref cobraTimeStamp);
+                        MyTbl.SetupLtzAendDat(cobraTimeStamp);
                         NewMainDataset = true;
                     }
                     else
@@ -555,13 +552,13 @@ namespace BpNTClass
                         MyTbl = BpApp(false).CreateDataSetFromId(mainCustomerNumber);
                         if (MyTbl.IDString() == mainCustomerNumber)
                         {
-                            if (!EditDataset(MyTbl, values, ref cobraTimer))
+                            if (!EditDataset(MyTbl, values, ref cobraTimeStamp))
                             {
                                 if (Marshal.IsComObject(MyTbl)) Marshal.ReleaseComObject(MyTbl);
                                 return false;
                             }
                             MyTbl.Edit();
-                            MyTbl.SetupLtzAendDat(cobraTimer);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
                         }
                         else
                         {
@@ -569,8 +566,8 @@ namespace BpNTClass
                             MyTbl = null;
                             MyTbl = BpApp(false).CreateDataSetFromId(cEmptyCustomer);
                             MyTbl.Append();
-                            EditDataset(MyTbl, values, ref cobraTimer);
-                            MyTbl.SetupLtzAendDat(cobraTimer);
+                            EditDataset(MyTbl, values, ref cobraTimeStamp);
+                            MyTbl.SetupLtzAendDat(cobraTimeStamp);
                             NewMainDataset = true;
                         }
                     }
@@ -592,15 +589,15 @@ namespace BpNTClass
                         return false;
                     }
                 }
-                IAutoField2 FieldObj1 = null;
-                IAutoField2 FieldObj2 = null;
-                IAutoField2 FieldObj3 = null;
+                IAutoField2 StdReKzField = null;
+                IAutoField2 ReAnsNrField = null;
+                IAutoField2 StdKzField = null;
 
                 // The fields are written before SetupNr, because WriteFields picks up a given
-                // AdrNr into s, and SetupNr uses it for the new number.
-                WriteFields(MyTbl, values, ref s);
+                // AdrNr into adrNr, and SetupNr uses it for the new number.
+                WriteFields(MyTbl, values, ref adrNr);
                 if (NewMainDataset)
-                    s = MyTbl.SetupNr(s);
+                    adrNr = MyTbl.SetupNr(adrNr);
 
                 if (NewMainDataset)
                 {
@@ -608,7 +605,7 @@ namespace BpNTClass
                     // Missing fields are logged and skipped.
                     try
                     {
-                        FieldObj1 = (IAutoField2)MyTbl.Fields["Ans.StdReKz"];
+                        StdReKzField = MyTbl.Fields["Ans.StdReKz"];
                     }
                     catch (Exception e)
                     {
@@ -616,32 +613,32 @@ namespace BpNTClass
                     }
                     try
                     {
-                        FieldObj2 = (IAutoField2)MyTbl.Fields["ReAnsNr"];
+                        ReAnsNrField = MyTbl.Fields["ReAnsNr"];
                     }
                     catch (Exception e)
                     {
                         DebugOutput.writeln.Error(MyTbl.GetInfoString() + " Feld: ReAnsNr konnte in der NexT nicht gefunden werden.", e);
                     }
-                    if (FieldObj1 != null)
-                        FieldObj1.AsBoolean = true;
-                    if (FieldObj2 != null)
-                        FieldObj2.AsInteger = 0;
+                    if (StdReKzField != null)
+                        StdReKzField.AsBoolean = true;
+                    if (ReAnsNrField != null)
+                        ReAnsNrField.AsInteger = 0;
                 }
                 else
                     if (NewSubDataset)
                     {
-                        FieldObj3 = null;
+                        StdKzField = null;
                         try
                         {
                             // New contacts are not marked as the default contact.
-                            FieldObj3 = (IAutoField2)MyTbl.Fields["Ans.Asp.StdKz"];
+                            StdKzField = MyTbl.Fields["Ans.Asp.StdKz"];
                         }
                         catch (Exception e)
                         {
                             DebugOutput.writeln.Error(MyTbl.GetInfoString() + " Feld: Ans.Asp.StdKz konnte in der NexT nicht gefunden werden.", e);
                         }
-                        if (FieldObj3 != null)
-                            FieldObj3.AsBoolean = false;
+                        if (StdKzField != null)
+                            StdKzField.AsBoolean = false;
                     }
 
                 bool bBack;
@@ -761,29 +758,29 @@ namespace BpNTClass
         }
 
         /// <summary>
-        /// Reads the CRM "LtzAend" into cobraTimer and returns true only if it is later than the
+        /// Reads the CRM "LtzAend" into cobraTimeStamp and returns true only if it is later than the
         /// ERP's LtzAend. It returns false if either side lacks the field. An unparsable value
         /// throws.
         /// </summary>
-        private bool EditDataset(BpNT.IAutoDataSet8 DataSet, IFieldValue[] Values, ref DateTime cobraTimer)
+        private bool EditDataset(BpNT.IAutoDataSet8 DataSet, IFieldValue[] Values, ref DateTime cobraTimeStamp)
         {
             IAutoField2 FieldObj;
             IFieldValue ValueObj = null;
             FieldObj = DataSet.Fields["LtzAend"];
-            cobraTimer = DateTime.MinValue;
+            cobraTimeStamp = DateTime.MinValue;
             if (FieldObj == null)
                 return false;
 
             for (int i = 0; i < Values.Length; i++)
                 if (Values[i].Name == "LtzAend")
                 {
-                    ValueObj = Values[i] as IFieldValue;
+                    ValueObj = Values[i];
                     break;
                 }
             if (ValueObj == null)
                 return false;
-            cobraTimer = DateTime.Parse(ValueObj.Value.ToString());
-            if ((DateTime.Parse(ValueObj.Value.ToString())) > (FieldObj.AsDateTime))
+            cobraTimeStamp = DateTime.Parse(ValueObj.Value.ToString());
+            if (cobraTimeStamp > FieldObj.AsDateTime)
                 return true;
             else
                 return false;
@@ -796,8 +793,8 @@ namespace BpNTClass
         /// </summary>
         private bool MainId(string mainCustomerNumber)
         {
-            string[] tmpArr = mainCustomerNumber.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            if (tmpArr.Length >= 4)
+            string[] parts = mainCustomerNumber.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length >= 4)
                 return false;
             return true;
         }
