@@ -30,7 +30,6 @@ namespace BpNTClass
 
             //EmptyRecord cCobraConfig = No Record requested 
             mDL = String.Format(mDL, cFirst);
-            bBack = false;
             try
             {
                 // BpApp(false) returns null before Login. The resulting exception lands in the
@@ -186,21 +185,21 @@ namespace BpNTClass
         /// </summary>
         private string BuildFieldList(System.Collections.Generic.IEnumerable<IFieldMetaInformation> recordFields)
         {
-            string tmpS = "";
+            string names = "";
 
             foreach (IFieldMetaInformation fld in recordFields)
             {
-                if (tmpS == "")
+                if (names == "")
                 {
-                    tmpS = fld.Name;
+                    names = fld.Name;
                 }
                 else
                 {
-                    tmpS = tmpS + "," + fld.Name;
+                    names = names + "," + fld.Name;
                 }
             }
-            tmpS = "|[" + tmpS + "]";
-            return tmpS;
+            names = "|[" + names + "]";
+            return names;
         }
 
         /// <summary>
@@ -210,19 +209,19 @@ namespace BpNTClass
         private string BuildStatusQuerry(string mDL, string[] Status)
         {
 
-            string oldmDL = "";
+            string statusList = "";
             if (Status == null)
                 return mDL;
 
-            oldmDL = Status[0];
+            statusList = Status[0];
             // The loop bound comes from Options.AdressTypes, not from Status. Both refer to the
             // same array when called from Open.
             for (int i = 1; i <= Options.AdressTypes.Length - 1; i++)
             {
-                oldmDL = oldmDL + "," + Status[i];
+                statusList = statusList + "," + Status[i];
             }
 
-            mDL = mDL.Replace(cModifyStatus, oldmDL);
+            mDL = mDL.Replace(cModifyStatus, statusList);
 
             return mDL;
         }
@@ -235,9 +234,8 @@ namespace BpNTClass
         private string BuildTimeQuerry(string mDL)
         {
 
-            string oldmDL = "";
-            oldmDL = Options.From.ToString("dd.MM.yyyy HH:mm:ss") + "|" + DateTime.Now.Add(new TimeSpan(1, 0, 0, 0)).ToString("dd.MM.yyyy HH:mm:ss");
-            mDL = mDL.Replace(cModifyDateTime, oldmDL);
+            string range = Options.From.ToString("dd.MM.yyyy HH:mm:ss") + "|" + DateTime.Now.Add(new TimeSpan(1, 0, 0, 0)).ToString("dd.MM.yyyy HH:mm:ss");
+            mDL = mDL.Replace(cModifyDateTime, range);
             DebugOutput.writeln.Prog("");
             DebugOutput.writeln.Prog(mDL);
             DebugOutput.writeln.Prog("");
@@ -440,8 +438,7 @@ namespace BpNTClass
         public IFieldValue[][] GetCurrentSubRecords(IFieldValue[] mainRecordValues)
         {
             DebugOutput.writeln.Logger("GetCurrentSubrecords");
-            IFieldValue[][] result = CurrentSubRecords(mainRecordValues);
-            return result;
+            return CurrentSubRecords(mainRecordValues);
         }
 
         public IErpBinding Binding
@@ -549,7 +546,6 @@ namespace BpNTClass
                 DebugOutput.writeln.Logger("Bind");
 
                 string retStr = "";
-                int error = 0;
                 // The three slots let CopyTo accept answers with fewer than three "#" parts. An
                 // answer with more than three parts throws, and the outer catch handles it.
                 string[] array = new string[3] { "", "", "" };
@@ -563,30 +559,28 @@ namespace BpNTClass
                 }
                 catch (Exception ex)
                 {
-                    error++;
                     DebugOutput.writeln.Error("Die Funktion Bind ist fehlgeschlagen. Position:Init", ex);
                 }
 
-                string tmpStr;
+                string functionCall;
                 try
                 {
-                    tmpStr = "[MandantAnmeldung]";
+                    functionCall = "[MandantAnmeldung]";
                     if (_ErpCompany != null)
                     {
                         // The current connection info is passed along, so the dialog can start on
                         // the company already chosen.
-                        tmpStr = tmpStr + "||[" + _ErpCompany.ConnectionInfo + "]";
+                        functionCall = functionCall + "||[" + _ErpCompany.ConnectionInfo + "]";
                     }
                     try
                     {
                         if (App != null)
                         {
-                            retStr = App.FunctionCall(tmpStr).TrimEnd(default(char[]));
+                            retStr = App.FunctionCall(functionCall).TrimEnd(default(char[]));
                         }
                     }
                     catch (Exception ex)
                     {
-                        error++;
                         DebugOutput.writeln.Error("Die Funktion Bind ist fehlgeschlagen. Position:FunctionCall", ex);
                         return null;
                     }
@@ -599,7 +593,6 @@ namespace BpNTClass
                     if (Marshal.IsComObject(App)) Marshal.ReleaseComObject(App);
                 }
 
-                _ErpCompany = null;
                 _ErpCompany = new ErpCompany(array[0], array[1]);
                 // The connection info has the form "mandant|user|password" and fills
                 // LoginParams[0..2]. The same layout is read in BpApp and OpenErpSystem.
@@ -627,14 +620,14 @@ namespace BpNTClass
 
         #region Sortingsuggestions
 
-        private FieldLink createFieldLink(string coNa, string miNa, bool Override, bool IsIdent)
+        private FieldLink createFieldLink(string cobraFieldName, string erpFieldName, bool Override, bool IsIdent)
         {
-            FieldLink tmpFieldLink = new FieldLink();
-            tmpFieldLink.CobraFieldName = coNa;
-            tmpFieldLink.ErpFieldName = miNa;
-            tmpFieldLink.Override = Override;
-            tmpFieldLink.IsIdent = IsIdent;
-            return tmpFieldLink;
+            FieldLink link = new FieldLink();
+            link.CobraFieldName = cobraFieldName;
+            link.ErpFieldName = erpFieldName;
+            link.Override = Override;
+            link.IsIdent = IsIdent;
+            return link;
         }
 
         #endregion
@@ -726,11 +719,10 @@ namespace BpNTClass
         {
             try
             {
-                IAutoApplication10 tmpApp = BpApp(false);
                 // The ERP shows the configuration dialog owned by parentWindow and returns the new
                 // configuration. The setter then runs and adds the version line. On failure the
                 // old configuration stays.
-                ActiveConfigutaion = tmpApp.FunctionCall("[CobraConfig]||["+ this.ActiveConfigutaion+"]|["+ parentWindow.ToString()+"]");
+                ActiveConfigutaion = BpApp(false).FunctionCall("[CobraConfig]||["+ this.ActiveConfigutaion+"]|["+ parentWindow.ToString()+"]");
             }
             catch (Exception ex)
             {
