@@ -26,8 +26,8 @@ namespace BpNTClass
         {
             string exception = "";
             string retStr = "";
-            string metaFieldListe = "";
-            string retmDL = "";
+            string keyList = "";
+            string idPrefix = "";
             AutoDataSet dataSet = null;
             string originalCommandName = commandName;
             // Apostrophes are removed from the whole command before any parsing.
@@ -36,28 +36,28 @@ namespace BpNTClass
             {
                 if (commandName.IndexOf("[") > 0)
                 {
-                    metaFieldListe = commandName.Substring(commandName.IndexOf("[") + 1,
+                    keyList = commandName.Substring(commandName.IndexOf("[") + 1,
                                                         commandName.IndexOf("]") -
                                                         commandName.IndexOf("[") - 1);
-                    string[] sArray = metaFieldListe.Split(",".ToCharArray());
+                    string[] ids = keyList.Split(",".ToCharArray());
 
-                    metaFieldListe = "";
+                    keyList = "";
                     // This single value marks a view with no search list behind it, so no query is
                     // sent.
-                    if (sArray.Length == 1 && sArray[0] == "XuüsduecmoQ!#")
+                    if (ids.Length == 1 && ids[0] == "XuüsduecmoQ!#")
                     {
                         BpMessageBox.Show("Sie wollen scheinbar eine Auswertung für eine Recherche anzeigen.\r\nAllerdings ist aktuell keine Recherche hinterlegt.\r\n\r\nDaher werden keine Daten ausgegeben.");
                         return null;
                     }
-                    for (int i = 0; i < sArray.Length; i++)
+                    for (int i = 0; i < ids.Length; i++)
                     {
 
-                        if (metaFieldListe == "")
+                        if (keyList == "")
                         {
                             try
                             {
 
-                                dataSet = BpApp(false).CreateDataSetFromId(sArray[i]);
+                                dataSet = BpApp(false).CreateDataSetFromId(ids[i]);
                             }
                             catch (Exception ex)
                             {
@@ -67,14 +67,14 @@ namespace BpNTClass
                             }
                             // The IDs are replaced by their AdrNr values, in the same order as
                             // given.
-                            metaFieldListe = dataSet.Fields["AdrNr"].Text;
+                            keyList = dataSet.Fields["AdrNr"].Text;
                             if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                             // The table name is the text before the first "|". Its ID prefix
                             // before the first dot is passed to BpXmlReader.
                             dataSet = BpApp(false).DataSetInfos[commandName.Remove(commandName.IndexOf("|"))].CreateDataSet();
-                            retmDL = dataSet.IDString();
-                            retmDL = retmDL.Remove(retmDL.IndexOf("."));
+                            idPrefix = dataSet.IDString();
+                            idPrefix = idPrefix.Remove(idPrefix.IndexOf("."));
                             if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                         }
@@ -82,7 +82,7 @@ namespace BpNTClass
                         {
                             try
                             {
-                                dataSet = BpApp(false).CreateDataSetFromId(sArray[i]);
+                                dataSet = BpApp(false).CreateDataSetFromId(ids[i]);
                             }
                             catch (Exception ex)
                             {
@@ -90,7 +90,7 @@ namespace BpNTClass
                                     "CreateDataSetFromId", ex);
                                 throw new Exception(ex.Message, ex);
                             }
-                            metaFieldListe = metaFieldListe + "," + dataSet.Fields["AdrNr"].Text;
+                            keyList = keyList + "," + dataSet.Fields["AdrNr"].Text;
                             if (Marshal.IsComObject(dataSet)) Marshal.ReleaseComObject(dataSet);
                             dataSet = null;
                         }
@@ -98,7 +98,7 @@ namespace BpNTClass
                     commandName = commandName.Remove(commandName.IndexOf("[") + 1,
                                                      commandName.IndexOf("]") -
                                                      commandName.IndexOf("[") - 1);
-                    commandName = commandName.Insert(commandName.IndexOf("[") + 1, metaFieldListe);
+                    commandName = commandName.Insert(commandName.IndexOf("[") + 1, keyList);
                 }
                 DebugOutput.writeln.Logger("CreateInternalDataSource: "+commandName);
                 try
@@ -131,7 +131,7 @@ namespace BpNTClass
             {
                 BpMessageBox.Show("Es ist ein Fehler beim erstellen Ihrer Datenquelle aufgetreten.\r\nSollte das Problem weiterhinbestehen, kontrollieren Sie die Einstellungen, beenden das Programm und starten erneut." + "\r\n\r\nFehlermeldung in CreateInternalDataSource:\r\n" + exception);
             }
-            XmlLive = new BpXmlReader(retStr, false, false, retmDL);
+            XmlLive = new BpXmlReader(retStr, false, false, idPrefix);
             DebugOutput.writeln.Prog("CreateInternalDataSource Provider input: " + commandName +
                 "\r\n\r\nErgebnis: " + retStr);
 
@@ -157,7 +157,7 @@ namespace BpNTClass
         {
             DebugOutput.writeln.Logger("CreateReceipt "+customerNumber);
             IAutoDataSet8 tmpDS = null;
-            string tmpInt = "";
+            string adrNr = "";
             if (string.IsNullOrEmpty(customerNumber))
             {
                 try
@@ -180,14 +180,14 @@ namespace BpNTClass
                     {
                         DebugOutput.writeln.Error("Fehler bei CreateReceipt CreateDataSetFromId", ex);
                     }
-                    tmpInt = tmpDS.Fields["AdrNr"].Text;
+                    adrNr = tmpDS.Fields["AdrNr"].Text;
                     if (Marshal.IsComObject(tmpDS)) Marshal.ReleaseComObject(tmpDS);
                     tmpDS = null;
-                    BpApp(false).FunctionCall("[FktNeu]|Vorgang|[Vog.AdrNr=" + tmpInt + "]");
+                    BpApp(false).FunctionCall("[FktNeu]|Vorgang|[Vog.AdrNr=" + adrNr + "]");
                 }
                 catch (Exception ex)
                 {
-                    DebugOutput.writeln.Error("Fehler bei CreateReceipt FunctionCall([FktNeu]|Vorgang|[Vog.AdrNr="+tmpInt+"]", ex);
+                    DebugOutput.writeln.Error("Fehler bei CreateReceipt FunctionCall([FktNeu]|Vorgang|[Vog.AdrNr="+adrNr+"]", ex);
                 }
             }
         }
@@ -231,11 +231,9 @@ namespace BpNTClass
         public string[] QueryCustomers()
         {
             DebugOutput.writeln.Logger("QueryCustomers");
-            string[] tmp = null;
             try
             {
-                tmp = BpApp(false).FunctionCall("[Recherchieren|RecherchiereId]|" + "Adressen" + "|" + "[History|Adressen|ServiceVertraege|Projekte|Vorgang|OffenePosten]").Split(",".ToCharArray());
-                return tmp;
+                return BpApp(false).FunctionCall("[Recherchieren|RecherchiereId]|" + "Adressen" + "|" + "[History|Adressen|ServiceVertraege|Projekte|Vorgang|OffenePosten]").Split(",".ToCharArray());
             }
             catch (Exception ex)
             {
@@ -300,12 +298,12 @@ namespace BpNTClass
 
         private CommandItem CreateCommandItem(string cmdName, string caption, Image image)
         {
-            CommandItem IeCm;
+            CommandItem item;
             if (image == null)
-                IeCm = new CommandItem(cmdName, caption);
+                item = new CommandItem(cmdName, caption);
             else
-                IeCm = new CommandItem(cmdName, caption, image);
-            return IeCm;
+                item = new CommandItem(cmdName, caption, image);
+            return item;
         }
 
         /// <summary>
@@ -352,11 +350,7 @@ namespace BpNTClass
         {
             if (!bCobraConfigWritten)
                 throw new Exception("Es wurde die Konfiguration angefordert.\r\nAber der Inhalt wurde noch nicht geschrieben\r\nDie Konfiguration der Adressen ist nicht gewährleistet.");
-            string oldmDL = "";
-
-            oldmDL = cCobraConfig;
-
-            mDL = mDL.Replace(cModifyConfig, oldmDL);
+            mDL = mDL.Replace(cModifyConfig, cCobraConfig);
             return mDL;
         }
 
@@ -366,18 +360,18 @@ namespace BpNTClass
         /// </summary>
         private string BuildFilterQuerry(string mDL, string[] Status)
         {
-            string oldmDL = "";
+            string filter = "";
             if (Status == null)
                 return mDL;
             
-            oldmDL = "Filter=";
-            oldmDL = oldmDL + "Status='" + Status[0] + "'";
+            filter = "Filter=";
+            filter = filter + "Status='" + Status[0] + "'";
             for (int i = 1; i <= this.Options.AdressTypes.Length-1; i++)
             {
-                oldmDL = oldmDL + " or Status='" + Status[i] + "'";
+                filter = filter + " or Status='" + Status[i] + "'";
             }
 
-            mDL = mDL.Replace(cModifyFilter, oldmDL);
+            mDL = mDL.Replace(cModifyFilter, filter);
             return mDL;
         }
         #endregion
