@@ -193,7 +193,6 @@ namespace BpNTClassInternal
                 FieldCount = data.FieldCount();
 
                 string sValue;
-                DateTime dtTemp;
 
 
                 //------ Tabellen - Transfer
@@ -223,7 +222,7 @@ namespace BpNTClassInternal
                         readError = true;
                         break;
                     }
-                    switch (_FieldInfo.ToArray()[data.ToOriginFieldPos(i)].InfoType)
+                    switch (_FieldInfo[data.ToOriginFieldPos(i)].InfoType)
                     {
                         case BpNTClassInternal.FieldInfo.FieldType.String:
                             sValue = reader.ReadString();
@@ -247,13 +246,9 @@ namespace BpNTClassInternal
                             break;
                         case BpNTClassInternal.FieldInfo.FieldType.DateTime:
                             sValue = reader.ReadString();
+                            // Empty and "0" values read as DateTime.MinValue.
                             if ((String.IsNullOrEmpty(sValue) | (sValue == "0")))
-                            {
-                                // "0" does not parse as a date, so TryParse leaves
-                                // DateTime.MinValue, which empty and "0" values get.
-                                DateTime.TryParse("0",out dtTemp);
-                                data[i] = dtTemp;
-                            }
+                                data[i] = DateTime.MinValue;
                             else
                                 data[i] = DateTime.Parse(sValue);
                             break;
